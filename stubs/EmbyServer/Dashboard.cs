@@ -72,7 +72,8 @@ public sealed class Dashboard : IDisposable
         try
         {
             var path = req.Url!.AbsolutePath.TrimEnd('/');
-            var configPath = $"/emby/Plugins/{plugin.Id:N}/Configuration";
+            var parts = path.Split('/');
+            var isConfig = parts is [_, "emby", "Plugins", var id, "Configuration"] && Guid.TryParse(id, out var guid) && guid == plugin.Id;
             if (path == "" || path == "/web")
             {
                 resp.Redirect("/web/configurationpage?name=" + plugin.GetPages().First().Name);
@@ -83,11 +84,11 @@ public sealed class Dashboard : IDisposable
                 var html = page.EmbeddedResourcePath.EndsWith(".html", StringComparison.Ordinal);
                 Write(resp, html ? Shell.Replace("{{PAGE}}", text) : text, html ? "text/html" : "application/javascript");
             }
-            else if (string.Equals(path, configPath, StringComparison.OrdinalIgnoreCase) && req.HttpMethod == "GET")
+            else if (isConfig && req.HttpMethod == "GET")
             {
                 Write(resp, JsonSerializer.Serialize(plugin.Configuration, plugin.ConfigurationType), "application/json");
             }
-            else if (string.Equals(path, configPath, StringComparison.OrdinalIgnoreCase) && req.HttpMethod == "POST")
+            else if (isConfig && req.HttpMethod == "POST")
             {
                 using var reader = new StreamReader(req.InputStream, Encoding.UTF8);
                 var config = (BasePluginConfiguration)JsonSerializer.Deserialize(reader.ReadToEnd(), plugin.ConfigurationType, Seed.Json)!;
