@@ -37,7 +37,8 @@ public sealed class SeriesInventory
 
     public object Execute(JsonElement args)
     {
-        var series = FindSeries(Arg(args, "id"), Arg(args, "name"));
+        var a = new ToolArgs(args);
+        var series = FindSeries(a.Text("id"), a.Text("name"));
         var seasons = library.GetItemsResult(new InternalItemsQuery { ParentIds = [series.InternalId], IncludeItemTypes = ["Season"], Recursive = false }).Items;
         var episodes = library.GetItemsResult(new InternalItemsQuery
         {
@@ -83,11 +84,7 @@ public sealed class SeriesInventory
     private BaseItem FindSeries(string? id, string? name)
     {
         if (!string.IsNullOrWhiteSpace(id))
-        {
-            var item = Guid.TryParse(id, out var guid) ? library.GetItemById(guid)
-                : long.TryParse(id, out var number) && number > 0 ? library.GetItemById(number) : null;
-            return item as Series ?? throw new ArgumentException("Serie nicht gefunden: " + id);
-        }
+            return ToolSupport.Item(library, id) as Series ?? throw new ArgumentException("Serie nicht gefunden: " + id);
         if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("id oder name ist erforderlich");
         var matches = library.GetItemsResult(new InternalItemsQuery { IncludeItemTypes = ["Series"], Recursive = true, SearchTerm = name }).Items;
         var exact = matches.Where(m => string.Equals(m.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)).ToArray();
@@ -97,7 +94,4 @@ public sealed class SeriesInventory
             throw new ArgumentException("Serienname mehrdeutig, bitte id angeben: " + string.Join(", ", found.Select(m => $"{m.Name} ({m.InternalId})")));
         return found[0];
     }
-
-    private static string? Arg(JsonElement args, string key)
-        => args.ValueKind == JsonValueKind.Object && args.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 }

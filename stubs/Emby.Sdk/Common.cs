@@ -32,7 +32,6 @@ namespace MediaBrowser.Common.Plugins
     {
         Guid Id { get; }
         string Name { get; }
-        string Description { get; }
         Version Version { get; }
         string AssemblyFilePath { get; }
     }
@@ -160,7 +159,7 @@ namespace MediaBrowser.Model.Logging
 
 namespace MediaBrowser.Model.Updates
 {
-    public enum PackageVersionClass { Release, Beta, Dev }
+    public enum PackageVersionClass { Release, Beta }
 
     public class PackageVersionInfo
     {

@@ -17,7 +17,6 @@ namespace MediaBrowser.Controller.Entities
         public Guid Id { get; set; }
         public long InternalId { get; set; }
         public string? Name { get; set; }
-        public string? SortName { get; set; }
         public string? MediaType { get; set; }
         public int? ProductionYear { get; set; }
         public float? CommunityRating { get; set; }
@@ -76,9 +75,6 @@ namespace MediaBrowser.Controller.Entities
     public class UserItemData
     {
         public bool Played { get; set; }
-        public int PlayCount { get; set; }
-        public bool IsFavorite { get; set; }
-        public DateTimeOffset? LastPlayedDate { get; set; }
     }
 
     public class ItemImageInfo
@@ -246,11 +242,11 @@ namespace MediaBrowser.Controller.Drawing
 namespace MediaBrowser.Model.Entities
 {
     public enum ImageType { Primary, Art, Backdrop, Banner, Logo, Thumb, Disc, Box, Screenshot, Menu, Chapter, BoxRear, Profile }
-    public enum MediaStreamType { Audio, Video, Subtitle, EmbeddedImage, Data, Attachment }
+    public enum MediaStreamType { Audio, Video, Subtitle, EmbeddedImage }
     public enum SortOrder { Ascending, Descending }
     public enum ExtendedVideoTypes { None, Hdr10, Hdr10Plus, HyperLogGamma, DolbyVision }
-    public enum MetadataFields { Cast, Genres, ProductionLocations, Studios, Tags, Name, Overview, Runtime, OfficialRating }
-    public enum UserDataSaveReason { PlaybackStart, PlaybackProgress, PlaybackFinished, TogglePlayed, UpdateUserRating, Import }
+    public enum MetadataFields { OfficialRating }
+    public enum UserDataSaveReason { TogglePlayed, Import }
 
     public class ProviderIdDictionary : Dictionary<string, string>
     {
@@ -310,9 +306,6 @@ namespace MediaBrowser.Model.Dto
     public class UserItemDataDto
     {
         public bool Played { get; set; }
-        public int PlayCount { get; set; }
-        public bool IsFavorite { get; set; }
-        public DateTimeOffset? LastPlayedDate { get; set; }
     }
 
     public class MediaSourceInfo
@@ -340,7 +333,7 @@ namespace MediaBrowser.Model.Dto
 
 namespace MediaBrowser.Model.Querying
 {
-    public enum ItemFields { MediaSources, MediaStreams, ProviderIds, Overview, Genres }
+    public enum ItemFields { MediaSources, MediaStreams }
 
     public class QueryResult<T>
     {
@@ -353,11 +346,7 @@ namespace MediaBrowser.Model.Querying
 
 namespace MediaBrowser.Model.Configuration
 {
-    public class LibraryOptions
-    {
-        public string? MetadataCountryCode { get; set; }
-        public string? PreferredMetadataLanguage { get; set; }
-    }
+    public class LibraryOptions { }
 
     public class EncodingOptions
     {

@@ -58,7 +58,7 @@ namespace MediaBrowser.Controller.Session
 
 namespace MediaBrowser.Model.Session
 {
-    public enum PlaystateCommand { Stop, Pause, Unpause, NextTrack, PreviousTrack, Seek, Rewind, FastForward, PlayPause }
+    public enum PlaystateCommand { Stop, Pause, Unpause, PlayPause }
     public enum PlayMethod { Transcode, DirectStream, DirectPlay }
     public enum TranscodeReason { ContainerNotSupported, VideoCodecNotSupported, AudioCodecNotSupported, SubtitleCodecNotSupported, ContainerBitrateExceedsLimit, VideoResolutionNotSupported, AudioChannelsNotSupported, DirectPlayError }
 
@@ -93,7 +93,7 @@ namespace MediaBrowser.Model.Session
 namespace MediaBrowser.Model.Tasks
 {
     public enum TaskState { Idle, Cancelling, Running }
-    public enum TaskCompletionStatus { Completed, Failed, Cancelled, Aborted }
+    public enum TaskCompletionStatus { Completed, Failed, Cancelled }
 
     public interface IScheduledTask
     {
@@ -204,7 +204,7 @@ namespace MediaBrowser.Controller.Devices
 
 namespace MediaBrowser.Model.LiveTv
 {
-    public enum RecordingStatus { New, InProgress, Completed, Cancelled, ConflictedOk, ConflictedNotOk, Error }
+    public enum RecordingStatus { New, InProgress, Completed }
     public enum KeepUntil { UntilDeleted, UntilSpaceNeeded, UntilWatched, UntilDate }
 
     public class LiveTvOptions

@@ -124,7 +124,7 @@ public sealed class LibraryManager(List<BaseItem> items, List<SeedLibrary> libra
 
     private static object? SortKey(BaseItem i, string column) => column switch
     {
-        "SortName" or "Name" => (i.SortName ?? i.Name ?? string.Empty).ToLowerInvariant(),
+        "SortName" or "Name" => (i.Name ?? string.Empty).ToLowerInvariant(),
         "DateCreated" => i.DateCreated,
         "DateModified" => i.DateModified,
         "PremiereDate" => i.PremiereDate,
@@ -141,7 +141,7 @@ public sealed class LibraryManager(List<BaseItem> items, List<SeedLibrary> libra
     private IEnumerable<BaseItem> NextUp(User? user)
     {
         if (user is null) yield break;
-        foreach (var series in byId.Values.OfType<Series>().OrderBy(s => s.SortName))
+        foreach (var series in byId.Values.OfType<Series>().OrderBy(s => s.Name))
         {
             var episodes = byId.Values.OfType<Episode>().Where(e => e.SeriesId == series.InternalId && !e.IsVirtualItem)
                 .OrderBy(e => e.ParentIndexNumber ?? int.MaxValue).ThenBy(e => e.IndexNumber ?? int.MaxValue).ToList();
@@ -169,14 +169,13 @@ public sealed class UserDataManager : IUserDataManager
     {
         lock (data)
         {
-            var d = data.GetValueOrDefault((user.Id, item.InternalId)) ?? new UserItemData();
-            return new UserItemData { Played = d.Played, PlayCount = d.PlayCount, IsFavorite = d.IsFavorite, LastPlayedDate = d.LastPlayedDate };
+            return new UserItemData { Played = data.GetValueOrDefault((user.Id, item.InternalId))?.Played == true };
         }
     }
 
     public void SaveUserData(User user, BaseItem item, UserItemData userData, UserDataSaveReason reason, CancellationToken cancellationToken)
     {
-        lock (data) data[(user.Id, item.InternalId)] = new UserItemData { Played = userData.Played, PlayCount = userData.PlayCount, IsFavorite = userData.IsFavorite, LastPlayedDate = userData.LastPlayedDate };
+        lock (data) data[(user.Id, item.InternalId)] = new UserItemData { Played = userData.Played };
     }
 }
 
@@ -192,7 +191,7 @@ public sealed class DtoService(UserDataManager userData) : IDtoService
             Type = Seed.TypeName(i),
             MediaSources = options.Fields.Contains(ItemFields.MediaSources) ? i.GetMediaSources(false, false, null).ToArray() : null,
             MediaStreams = options.Fields.Contains(ItemFields.MediaStreams) ? i.GetMediaStreams().ToArray() : null,
-            UserData = d is null ? null : new UserItemDataDto { Played = d.Played, PlayCount = d.PlayCount, IsFavorite = d.IsFavorite, LastPlayedDate = d.LastPlayedDate }
+            UserData = d is null ? null : new UserItemDataDto { Played = d.Played }
         };
     }).ToArray();
 }

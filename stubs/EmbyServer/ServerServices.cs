@@ -72,7 +72,6 @@ public sealed class SeedPluginInfo(SeedPlugin p, string pluginsPath) : IPlugin
 {
     public Guid Id => p.Id;
     public string Name => p.Name;
-    public string Description => string.Empty;
     public Version Version => Version.Parse(p.Version);
     public string AssemblyFilePath => Path.Combine(pluginsPath, p.Name + ".dll");
 }
