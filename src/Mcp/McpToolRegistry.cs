@@ -886,7 +886,7 @@ public class McpToolRegistry
     {
         // The counts are read per type. A failing type is skipped, so the other types still get
         // counted.
-        var types = new[] { "Movie", "Series", "Season", "Episode", "Album", "Artist", "Song", "Video", "Photo" };
+        var types = new[] { "Movie", "Series", "Season", "Episode", "MusicAlbum", "MusicArtist", "Audio", "Video", "Photo" };
         var entries = new List<object>();
         var total = 0;
 

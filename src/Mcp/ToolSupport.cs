@@ -63,7 +63,7 @@ public static class ToolSupport
     {
         if (string.IsNullOrWhiteSpace(path)) return null;
         if (Uri.TryCreate(path, UriKind.Absolute, out var uri) && !uri.IsFile)
-            return uri.GetLeftPart(UriPartial.Path).Replace(uri.UserInfo + "@", string.Empty);
+            return uri.Scheme + "://" + uri.Authority + uri.AbsolutePath;
         return path;
     }
 

@@ -88,8 +88,8 @@ public class BuiltInToolTests(ServerFixture fixture) : IClassFixture<ServerFixtu
     public async Task LibraryStats_CountsPerType()
     {
         var stats = await server.Tool("emby_library_stats");
-        Assert.Equal(15, stats.GetProperty("totalItems").GetInt32());
-        Assert.Equal(["Movie", "Series", "Season", "Episode"], stats.GetProperty("byType").Strings("type"));
+        Assert.Equal(18, stats.GetProperty("totalItems").GetInt32());
+        Assert.Equal(["Movie", "Series", "Season", "Episode", "MusicAlbum", "MusicArtist", "Audio"], stats.GetProperty("byType").Strings("type"));
     }
 
     [Fact]
