@@ -70,13 +70,13 @@ public sealed class SeriesInventory
             year = series.ProductionYear,
             seasonCount = seasons.Length,
             episodeCount = rows.Length,
-            seasons = numbers.Select(n => new
+            seasons = numbers.Select(n => (Number: n, Season: seasons.FirstOrDefault(s => s.IndexNumber == n))).Select(x => new
             {
-                seasonNumber = n,
-                name = seasons.FirstOrDefault(s => s.IndexNumber == n)?.Name,
-                id = seasons.FirstOrDefault(s => s.IndexNumber == n)?.InternalId.ToString(CultureInfo.InvariantCulture),
-                episodeCount = rows.Count(r => r.seasonNumber == n),
-                episodes = rows.Where(r => r.seasonNumber == n).ToArray()
+                seasonNumber = x.Number,
+                name = x.Season?.Name,
+                id = x.Season?.InternalId.ToString(CultureInfo.InvariantCulture),
+                episodeCount = rows.Count(r => r.seasonNumber == x.Number),
+                episodes = rows.Where(r => r.seasonNumber == x.Number).ToArray()
             }).ToArray()
         };
     }

@@ -202,11 +202,9 @@ public sealed class ProviderManager(List<SeedReference> references) : IProviderM
     private readonly List<Tuple<long, MetadataRefreshOptions>> queue = new();
 
     public Task<RemoteSearchResult[]> GetAllEpisodes(Series series, LibraryOptions libraryOptions, CancellationToken cancellationToken)
-        => Task.FromResult(references.Where(r => r.Series == series.InternalId).Select(r =>
+        => Task.FromResult(references.Where(r => r.Series == series.InternalId).Select(r => new RemoteSearchResult
         {
-            var result = new RemoteSearchResult { Name = r.Name, ParentIndexNumber = r.ParentIndex, IndexNumber = r.Index, PremiereDate = r.Premiere, SearchProviderName = r.Provider };
-            foreach (var p in r.ProviderIds ?? new()) result.ProviderIds[p.Key] = p.Value;
-            return result;
+            Name = r.Name, ParentIndexNumber = r.ParentIndex, IndexNumber = r.Index, PremiereDate = r.Premiere, SearchProviderName = r.Provider, ProviderIds = r.ProviderIds ?? new()
         }).ToArray());
 
     public void QueueRefresh(long itemId, MetadataRefreshOptions options, RefreshPriority priority)
