@@ -189,8 +189,8 @@ public sealed class DtoService(UserDataManager userData) : IDtoService
             Id = i.InternalId.ToString(),
             Name = i.Name,
             Type = Seed.TypeName(i),
-            MediaSources = options.Fields.Contains(ItemFields.MediaSources) ? i.GetMediaSources(false, false, null).ToArray() : null,
-            MediaStreams = options.Fields.Contains(ItemFields.MediaStreams) ? i.GetMediaStreams().ToArray() : null,
+            MediaSources = options.Fields.Contains(ItemFields.MediaSources) && i is not Folder ? i.GetMediaSources(false, false, null).ToArray() : null,
+            MediaStreams = options.Fields.Contains(ItemFields.MediaStreams) && i is not Folder ? i.GetMediaStreams().ToArray() : null,
             UserData = d is null ? null : new UserItemDataDto { Played = d.Played }
         };
     }).ToArray();

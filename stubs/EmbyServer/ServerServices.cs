@@ -153,7 +153,7 @@ public sealed class TaskWorker(IScheduledTask task, ILogger logger) : IScheduled
         logger.Info("Führe Aufgabe aus: {0}", Name);
         try
         {
-            await task.Execute(token, new Progress<double>(p => CurrentProgress = p));
+            await task.Execute(token, new Progress<double>(p => { lock (this) if (State != TaskState.Idle) CurrentProgress = p; }));
             token.ThrowIfCancellationRequested();
             result.Status = TaskCompletionStatus.Completed;
         }
