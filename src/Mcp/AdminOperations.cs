@@ -191,6 +191,12 @@ public sealed class AdminOperations
         lock (TaskLock)
         {
             var task = FindTask(a.Text("key"));
+            var policy = TaskPolicy(task);
+            if (!policy.allowed)
+            {
+                throw new ToolOperationException($"Aufgabe ist gesperrt ({policy.reason}). Freigabe nur über 'Erlaubte Aufgaben' im Plugin.");
+            }
+
             // Only Running tasks can be cancelled.
             if (task.State != TaskState.Running)
             {

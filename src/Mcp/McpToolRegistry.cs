@@ -823,7 +823,7 @@ public class McpToolRegistry
                     // Every listed URL is requested with at most 1000×1000 pixels. If building a
                     // URL fails, only that image loses its "url" entry.
                     var opts = new ApiImageOptions { MaxWidth = 1000, MaxHeight = 1000 };
-                    var imgUrl = item.GetApiImageUrl(i, 0, opts, serverUrl);
+                    var imgUrl = item.GetApiImageUrl(i, Array.IndexOf(Array.FindAll(item.ImageInfos!, x => x?.Type == i.Type), i), opts, serverUrl);
                     if (!string.IsNullOrEmpty(imgUrl))
                         d["url"] = imgUrl;
                 }
@@ -1073,16 +1073,17 @@ public class McpToolRegistry
         var type = ArgString(args, "type");
         var limit = ArgInt(args, "limit") ?? 50;
 
-        var query = new InternalItemsQuery { Recursive = true, Limit = limit };
+        var query = new InternalItemsQuery { Recursive = true };
         if (!string.IsNullOrEmpty(type)) query.IncludeItemTypes = new[] { type! };
 
-        // Limit is applied before the image filter, so only the first limit items are checked. For
-        // example, with limit 50, at most 50 are scanned, and missingCount is at most 50.
+        // Limit is applied after the image filter, so every item is checked. For example, with
+        // limit 50, all items are scanned, and missingCount is at most 50.
         var result = Library!.GetItemsResult(query);
 
         // Items ohne primäres Bild filtern
         var withoutImages = result.Items
             .Where(i => i.ImageInfos is null || !i.ImageInfos.Any(ii => ii.Type == ImageType.Primary))
+            .Take(limit)
             .Select(ItemSummary)
             .ToArray();
 

@@ -125,5 +125,8 @@ public class BuiltInToolTests(ServerFixture fixture) : IClassFixture<ServerFixtu
 
     [Fact]
     public async Task MissingMetadata_ItemsWithoutPrimary()
-        => Assert.Equal(["Der letzte Sommer"], Names(await server.Tool("emby_missing_metadata", new { type = "Movie" })));
+    {
+        Assert.Equal(["Der letzte Sommer"], Names(await server.Tool("emby_missing_metadata", new { type = "Movie" })));
+        Assert.Equal(["Bonusmaterial", "Doppelte Flut", "Ebbe", "Neue Crew"], Names(await server.Tool("emby_missing_metadata", new { type = "Episode", limit = 4 })));
+    }
 }

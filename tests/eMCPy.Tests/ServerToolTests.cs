@@ -62,7 +62,7 @@ public class ServerToolTests
     }
 
     [Fact]
-    public async Task CancelTask_StopsRunningTask()
+    public async Task CancelTask_StopsRunningTask_BlockedRefused()
     {
         using var server = new TestServer();
         Assert.Contains("Aufgabe läuft nicht (Idle)", await server.Error("emby_cancel_task", new { key = "RefreshLibrary" }));
@@ -71,6 +71,8 @@ public class ServerToolTests
         Assert.Equal("cancel_requested", (await server.Tool("emby_cancel_task", new { key = "RefreshLibrary", dryRun = false, confirm = true })).GetProperty("status").GetString());
         await server.Host.Tasks.Worker("RefreshLibrary").Completion;
         Assert.Equal("Cancelled", (await server.Tool("emby_tasks", new { query = "RefreshLibrary" })).GetProperty("tasks")[0].GetProperty("lastResult").GetProperty("status").GetString());
+        server.Host.Tasks.Worker("ServerBackup").Start();
+        Assert.Contains("Aufgabe ist gesperrt", await server.Error("emby_cancel_task", new { key = "ServerBackup", dryRun = false, confirm = true }));
     }
 
     [Fact]
