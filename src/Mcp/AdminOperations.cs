@@ -547,7 +547,7 @@ public sealed class AdminOperations
             enabled = cfg.EnableAutoUpdate,
             autoInstall = cfg.AutoInstallUpdates,
             tokenConfigured = !string.IsNullOrWhiteSpace(cfg.UpdateToken),
-            taskKey = "EmcpyUpdateCheck",
+            taskKey = UpdateTask.TaskKey,
             lastCheck = status == null ? null : new
             {
                 checkedAt = status.CheckedAt,
