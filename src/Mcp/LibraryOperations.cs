@@ -282,19 +282,19 @@ public sealed partial class LibraryOperations
         var local = All(ids).OfType<Episode>().ToArray();
         int? season = a.Has("season") ? a.Int("season") : null;
         var candidates = references.Where(r => !season.HasValue || r.ParentIndexNumber == season).ToArray();
-        var missing = new List<object>(); int matching = 0, duplicate = 0, future = 0, ambiguous = 0, claimed = 0;
+        var missing = new List<object>(); int matching = 0, byNumber = 0, future = 0, ambiguous = 0, byProvider = 0;
         foreach (var r in candidates)
         {
             var idMatch = local.Any(l => r.ProviderIds is not null && l.ProviderIds is not null && r.ProviderIds.Any(p => l.ProviderIds.TryGetValue(p.Key, out var value) && value == p.Value && !string.IsNullOrWhiteSpace(value)));
             var numberMatch = r.ParentIndexNumber.HasValue && r.IndexNumber.HasValue && local.Any(l => l.ParentIndexNumber == r.ParentIndexNumber && l.IndexNumber.HasValue && l.IndexNumber <= r.IndexNumber && (l.IndexNumberEnd ?? l.IndexNumber) >= r.IndexNumber);
-            if (idMatch || numberMatch) { matching++; if (idMatch) claimed++; else duplicate++; }
+            if (idMatch || numberMatch) { matching++; if (idMatch) byProvider++; else byNumber++; }
             else if (r.PremiereDate > DateTimeOffset.UtcNow) future++;
             else if (!r.ParentIndexNumber.HasValue || !r.IndexNumber.HasValue) ambiguous++;
             else missing.Add(new { title = r.Name, seasonNumber = r.ParentIndexNumber, episodeNumber = r.IndexNumber, providerIds = r.ProviderIds, premiereDate = r.PremiereDate, provider = r.SearchProviderName, status = "missing_candidate", airDateKnown = r.PremiereDate.HasValue });
         }
         var start = a.Int("start"); var limit = a.Int("limit", 100);
         var page = missing.Skip(start).Take(limit).ToArray();
-        return new { seriesId = series.InternalId.ToString(), referenceCount = candidates.Length, localCount = local.Length, presentCandidates = matching, matchedByProvider = claimed, matchedByNumber = duplicate, upcoming = future, unmatchableReference = ambiguous, localWithUnknownNumbers = local.Count(x => !x.ParentIndexNumber.HasValue || !x.IndexNumber.HasValue), total = missing.Count, returned = page.Length, hasMore = start + page.Length < missing.Count, nextStart = start + page.Length < missing.Count ? start + page.Length : (int?)null, status = "provider_comparison_candidates", warning = "Providerlisten können unvollständig sein; Reihenfolge/Fassung und unbekannte lokale Nummerierung prüfen. Nicht indexierte Dateien wurden nicht gesucht.", items = page };
+        return new { seriesId = series.InternalId.ToString(), referenceCount = candidates.Length, localCount = local.Length, presentCandidates = matching, matchedByProvider = byProvider, matchedByNumber = byNumber, upcoming = future, unmatchableReference = ambiguous, localWithUnknownNumbers = local.Count(x => !x.ParentIndexNumber.HasValue || !x.IndexNumber.HasValue), total = missing.Count, returned = page.Length, hasMore = start + page.Length < missing.Count, nextStart = start + page.Length < missing.Count ? start + page.Length : (int?)null, status = "provider_comparison_candidates", warning = "Providerlisten können unvollständig sein; Reihenfolge/Fassung und unbekannte lokale Nummerierung prüfen. Nicht indexierte Dateien wurden nicht gesucht.", items = page };
     }
 
     public object ImageReview(ToolArgs a)
