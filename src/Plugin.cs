@@ -104,11 +104,9 @@ namespace eMCPy
 
             // Port, address and key are passed as values at start time. Later changes only take
             // effect through RestartMcpServer.
-            _mcpServer = new McpHttpServer(_logger, _jsonSerializer, cfg.McpPort, cfg.ListenAddress, cfg.ApiKey
-            );
+            _mcpServer = new McpHttpServer(_logger, _jsonSerializer, cfg.McpPort, cfg.ListenAddress, cfg.ApiKey);
             // Start reports its outcome as a string, which is only logged here.
-            string result = _mcpServer.Start();
-            _logger.Info("[eMCPy] MCP-Server Status: {0}", result);
+            _logger.Info("[eMCPy] MCP-Server Status: {0}", _mcpServer.Start());
         }
 
         /// <summary>Hält den MCP-Server synchron zur gespeicherten Konfiguration.</summary>
