@@ -116,7 +116,7 @@ public class McpToolRegistry
                 "emby_search" => ToolSearch(hasArgs ? args : default),
                 "emby_now_playing" => ToolNowPlaying(),
                 "emby_series_inventory" => new SeriesInventory(Library!, Plugin.Instance?.DtoService).Execute(hasArgs ? args : default),
-                // --- Neue Tools: Item-Details & Codec-Info ---
+                // --- Item-Details & Codec-Info ---
                 "emby_get_item" => ToolGetItem(hasArgs ? args : default),
                 "emby_media_info" => ToolMediaInfo(hasArgs ? args : default),
                 "emby_codec_inventory" => ToolCodecInventory(hasArgs ? args : default),
@@ -647,7 +647,7 @@ public class McpToolRegistry
     }
 
     // ========================================================================
-    // Neue Tools: Item-Details & Codec-Info
+    // Tools: Item-Details & Codec-Info
     // ========================================================================
 
     /// <summary>Holt ein Item per ID und liefert Details.</summary>
@@ -795,7 +795,7 @@ public class McpToolRegistry
     }
 
     // ========================================================================
-    // Neue Tools: Bilder, Library-Zugriff
+    // Tools: Bilder, Library-Zugriff
     // ========================================================================
 
     /// <summary>Listet alle verfügbaren Bilder/Cover eines Items.</summary>
