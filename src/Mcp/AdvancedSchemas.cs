@@ -115,12 +115,12 @@ public static class AdvancedSchemas
         rate["clearCustomRating"] = Bool("Standard false; nur ausdrücklich true entfernt einen übersteuernden CustomRating.");
         rate["lockField"] = Bool("Standard false; true sperrt OfficialRating gegen spätere Metadaten-Refreshs.");
         t.Add(Tool("emby_set_rating", "Setzt ausschließlich die quellenbelegte deutsche Altersfreigabe eines Items. Standard dryRun=true. Ausführung braucht Plugin-Schreibfreigabe, API-Key, confirm=true und passende bisherige Werte. Keine ausländischen Ratings umrechnen, keine Recherchebehauptung ohne Beleg. Quellenangabe wird lokal protokolliert, aber nicht automatisch als wahr verifiziert.", rate, new[] { "id", "rating", "expectedOfficialRating", "expectedCustomRating", "sourceUrl", "evidence" }, true));
-        var p = Action();
-        p["id"] = Str("Einzelnes abspielbares Item, keine Series/Season/Folder.");
-        p["userId"] = Str("Expliziter Benutzer.");
-        p["played"] = Bool("Gewünschter Gesehen-Status.");
-        p["expectedPlayed"] = Bool("Bisheriger Status zum Schutz vor veralteten Änderungen.");
-        t.Add(Tool("emby_set_played", "Ändert Gesehen-Status eines einzelnen Items für einen expliziten Benutzer. Standard nur Vorschau, kein rekursives Markieren ganzer Serien.", p, new[] { "id", "userId", "played", "expectedPlayed" }, true));
+        var played = Action();
+        played["id"] = Str("Einzelnes abspielbares Item, keine Series/Season/Folder.");
+        played["userId"] = Str("Expliziter Benutzer.");
+        played["played"] = Bool("Gewünschter Gesehen-Status.");
+        played["expectedPlayed"] = Bool("Bisheriger Status zum Schutz vor veralteten Änderungen.");
+        t.Add(Tool("emby_set_played", "Ändert Gesehen-Status eines einzelnen Items für einen expliziten Benutzer. Standard nur Vorschau, kein rekursives Markieren ganzer Serien.", played, new[] { "id", "userId", "played", "expectedPlayed" }, true));
         var pause = Action();
         pause["sessionId"] = Str("Konkrete aktuelle Sitzung aus playback_diagnostics.");
         pause["expectedItemId"] = Str("Aktuell erwartete Item-ID, verhindert Pausieren inzwischen anderer Wiedergabe.");
