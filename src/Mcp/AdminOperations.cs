@@ -89,6 +89,19 @@ public sealed class AdminOperations
                throw new ToolInputException("Aufgabe nicht gefunden. Schlüssel aus emby_tasks verwenden.");
     }
 
+    /// <summary>Run and cancel both refuse a task that the task policy blocks.</summary>
+    private IScheduledTaskWorker FindAllowedTask(string key)
+    {
+        var task = FindTask(key);
+        var policy = TaskPolicy(task);
+        if (!policy.allowed)
+        {
+            throw new ToolOperationException($"Aufgabe ist gesperrt ({policy.reason}). Freigabe nur über 'Erlaubte Aufgaben' im Plugin.");
+        }
+
+        return task;
+    }
+
     private object TaskRow(IScheduledTaskWorker t)
     {
         var policy = TaskPolicy(t);
@@ -149,13 +162,7 @@ public sealed class AdminOperations
         // relative to other RunTask and CancelTask calls in this process.
         lock (TaskLock)
         {
-            var task = FindTask(a.Text("key"));
-            var policy = TaskPolicy(task);
-            if (!policy.allowed)
-            {
-                throw new ToolOperationException($"Aufgabe ist gesperrt ({policy.reason}). Freigabe nur über 'Erlaubte Aufgaben' im Plugin.");
-            }
-
+            var task = FindAllowedTask(a.Text("key"));
             // Only Idle tasks can be queued; Running and Cancelling tasks are refused.
             if (task.State != TaskState.Idle)
             {
@@ -190,13 +197,7 @@ public sealed class AdminOperations
 
         lock (TaskLock)
         {
-            var task = FindTask(a.Text("key"));
-            var policy = TaskPolicy(task);
-            if (!policy.allowed)
-            {
-                throw new ToolOperationException($"Aufgabe ist gesperrt ({policy.reason}). Freigabe nur über 'Erlaubte Aufgaben' im Plugin.");
-            }
-
+            var task = FindAllowedTask(a.Text("key"));
             // Only Running tasks can be cancelled.
             if (task.State != TaskState.Running)
             {
